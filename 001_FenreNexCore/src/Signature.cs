@@ -676,7 +676,9 @@ namespace FenreNex.Core
          private void CropPhoneByMatch(Match m)
          {
              string matchLine = GetContextLine(SignatureMaterial, m.Index);
-             string matchContext = GetContext(m.ToString(), matchLine);
+             // The label is read from the line up to the number: a token context would end at the
+             // ':' of "Tel:" or the '(' of an area code and lose it.
+             string matchContext = matchLine.Substring(0, matchLine.IndexOf(m.ToString()) + m.Length);
              matchContext = Regex.Replace(matchContext, @"\d+", " ");
              string phoneString = null;
              PhoneNumberType phType = GetPhoneType(matchContext, ref phoneString);
