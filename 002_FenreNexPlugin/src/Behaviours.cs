@@ -24,6 +24,29 @@ namespace FenreNex.Plugin
         }
     }
 
+    [Serializable]
+    public struct POINT
+    {
+        public int X;
+        public int Y;
+    }
+
+    /// <summary>
+    /// The native WINDOWPLACEMENT of Get/SetWindowPlacement, in its field order; serializable so
+    /// that the settings can store it.
+    /// </summary>
+    [Serializable]
+    [StructLayout(LayoutKind.Sequential)]
+    public struct WINDOWPLACEMENT
+    {
+        public int length;
+        public int flags;
+        public int showCmd;
+        public POINT minPosition;
+        public POINT maxPosition;
+        public RECT normalPosition;
+    }
+
     /// <summary>
     /// Attached behaviour that saves a window's placement in user settings on closing and restores
     /// it once the native handle exists.

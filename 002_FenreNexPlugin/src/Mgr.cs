@@ -1271,7 +1271,7 @@ _dispatcher.BeginInvoke(new SyncError(OnError), DispatcherPriority.Normal, err.M
             if (!InternalContactsChanging)
             {
                 // do not analyze our code change
-                if (_settings.SendToServerInterval == SendToServerInterval.immediately)
+                if (_settings.SendToServerInterval == SendToServerInterval.immediate)
                 {
                     // in AddIn contact mode just this contact will be shareed with server
                     try
@@ -1298,7 +1298,7 @@ _dispatcher.BeginInvoke(new SyncError(OnError), DispatcherPriority.Normal, err.M
                 }
             }
 
-            if (_settings.FacebookIntegrationEnabled && _settings.FacebookInterval == FacebookInterval.immediately)
+            if (_settings.FacebookIntegrationEnabled && _settings.FacebookInterval == FacebookInterval.onCreateContact)
             {
                 try
                 {

@@ -95,6 +95,7 @@ namespace FenreNex.Plugin
         /// Missing value reads as onceHour (2), so a new user sees "hourly" selected.
         /// </summary>
         [UserScopedSettingAttribute()]
+        [DefaultSettingValueAttribute("onceHour")]
         public ScanInterval ScanInterval
         {
             get
@@ -133,6 +134,7 @@ namespace FenreNex.Plugin
         /// "hourly".
         /// </summary>
         [UserScopedSettingAttribute()]
+        [DefaultSettingValueAttribute("onceHour")]
         public FromServerInterval FromServerInterval
         {
             get
@@ -168,6 +170,7 @@ namespace FenreNex.Plugin
         /// Missing value reads as onceHour, index 1 in ToServerIntervalItems, i.e. "hourly".
         /// </summary>
         [UserScopedSettingAttribute()]
+        [DefaultSettingValueAttribute("onceHour")]
         public SendToServerInterval SendToServerInterval
         {
             get
@@ -409,6 +412,7 @@ namespace FenreNex.Plugin
         }
 
         [UserScopedSettingAttribute]
+        [DefaultSettingValueAttribute("True")]
         public bool AddFooterLine
         {
             get 
