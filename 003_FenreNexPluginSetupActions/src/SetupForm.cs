@@ -95,13 +95,13 @@ namespace FenreNex.Plugin.SetupActions
 			// 
 			this._stepPanel.Location = new Point( 0, 0 );
 			this._stepPanel.Name = "_stepPanel";
-			this._stepPanel.Size = new Size( 521, 324 );
+			this._stepPanel.Size = new Size( 720, 324 );
 			this._stepPanel.Anchor = AnchorStyles.Top | AnchorStyles.Bottom | AnchorStyles.Left | AnchorStyles.Right;
 			// 
 			// _buttonNext
 			// 
 			this._buttonNext.Anchor = AnchorStyles.Bottom | AnchorStyles.Right;
-			this._buttonNext.Location = new Point( 353, 332 );
+			this._buttonNext.Location = new Point( 552, 332 );
 			this._buttonNext.Name = "_buttonNext";
 			this._buttonNext.Size = new Size( 75, 23 );
 			this._buttonNext.TabIndex = 1;
@@ -113,7 +113,7 @@ namespace FenreNex.Plugin.SetupActions
 			this._buttonCancel.Anchor = AnchorStyles.Bottom | AnchorStyles.Right;
 			this._buttonCancel.CausesValidation = false;
 			this._buttonCancel.DialogResult = DialogResult.Cancel;
-			this._buttonCancel.Location = new Point( 436, 332 );
+			this._buttonCancel.Location = new Point( 635, 332 );
 			this._buttonCancel.Name = "_buttonCancel";
 			this._buttonCancel.Size = new Size( 75, 23 );
 			this._buttonCancel.TabIndex = 2;
@@ -123,7 +123,7 @@ namespace FenreNex.Plugin.SetupActions
 			// 
 			this.AcceptButton = this._buttonNext;
 			this.CancelButton = this._buttonCancel;
-			this.ClientSize = new Size( 521, 364 );
+			this.ClientSize = new Size( 720, 364 );
 			this.Controls.Add( this._stepPanel );
 			this.Controls.Add( this._buttonNext );
 			this.Controls.Add( this._buttonCancel );
