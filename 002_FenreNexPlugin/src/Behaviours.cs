@@ -42,9 +42,9 @@ namespace FenreNex.Plugin
         public int length;
         public int flags;
         public int showCmd;
-        public POINT minPosition;
-        public POINT maxPosition;
-        public RECT normalPosition;
+        public POINT ptMinPosition;
+        public POINT ptMaxPosition;
+        public RECT rcNormalPosition;
     }
 
     /// <summary>
