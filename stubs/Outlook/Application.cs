@@ -83,8 +83,8 @@ namespace Microsoft.Office.Interop.Outlook
         internal NameSpace(Application application)
         {
             _application = application;
-            _defaultFolders[OlDefaultFolders.olFolderInbox] = new MAPIFolder("Inbox", OlItemType.olMailItem, application);
-            _defaultFolders[OlDefaultFolders.olFolderContacts] = new MAPIFolder("Contacts", OlItemType.olContactItem, application);
+            _defaultFolders[OlDefaultFolders.olFolderInbox] = new MAPIFolder(OlItemType.olMailItem, application);
+            _defaultFolders[OlDefaultFolders.olFolderContacts] = new MAPIFolder(OlItemType.olContactItem, application);
         }
 
         /// <summary>The entries that recipients resolve against (the global address list).</summary>
@@ -111,12 +111,8 @@ namespace Microsoft.Office.Interop.Outlook
     {
         internal Recipient(string name, AddressEntry entry)
         {
-            Name = name;
             AddressEntry = entry;
         }
-
-        public string Name { get; private set; }
-        public bool Resolved { get { return AddressEntry != null; } }
 
         /// <summary>Null while the name matches no address book entry.</summary>
         public AddressEntry AddressEntry { get; private set; }

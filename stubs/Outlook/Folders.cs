@@ -18,15 +18,13 @@ namespace Microsoft.Office.Interop.Outlook
 
     public class MAPIFolder
     {
-        internal MAPIFolder(string name, OlItemType defaultItemType, Application application)
+        internal MAPIFolder(OlItemType defaultItemType, Application application)
         {
-            Name = name;
             DefaultItemType = defaultItemType;
             Items = new Items(this, application);
             Folders = new Folders();
         }
 
-        public string Name { get; private set; }
         public OlItemType DefaultItemType { get; private set; }
         public Items Items { get; private set; }
         public Folders Folders { get; private set; }
@@ -35,8 +33,6 @@ namespace Microsoft.Office.Interop.Outlook
     public class Folders : IEnumerable
     {
         private readonly List<MAPIFolder> _folders = new List<MAPIFolder>();
-
-        public int Count { get { return _folders.Count; } }
 
         public IEnumerator GetEnumerator()
         {
@@ -58,8 +54,6 @@ namespace Microsoft.Office.Interop.Outlook
 
         public event ItemsEvents_ItemAddEventHandler ItemAdd;
         public event ItemsEvents_ItemChangeEventHandler ItemChange;
-
-        public int Count { get { return _items.Count; } }
 
         /// <summary>
         /// A new item of this folder; it joins the folder when it is saved.

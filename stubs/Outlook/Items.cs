@@ -177,8 +177,6 @@ namespace Microsoft.Office.Interop.Outlook
     {
         private readonly List<UserProperty> _properties = new List<UserProperty>();
 
-        public int Count { get { return _properties.Count; } }
-
         /// <summary>
         /// The property of that name, or null.
         /// </summary>
@@ -209,12 +207,10 @@ namespace Microsoft.Office.Interop.Outlook
         internal UserProperty(string name, OlUserPropertyType type)
         {
             Name = name;
-            Type = type;
             Value = type == OlUserPropertyType.olYesNo ? (object)false : type == OlUserPropertyType.olNumber ? (object)0 : string.Empty;
         }
 
         public string Name { get; private set; }
-        public OlUserPropertyType Type { get; private set; }
         public object Value { get; set; }
     }
 
@@ -222,8 +218,6 @@ namespace Microsoft.Office.Interop.Outlook
     {
         internal const string ContactPicture = "ContactPicture.jpg";
         private readonly List<Attachment> _attachments = new List<Attachment>();
-
-        public int Count { get { return _attachments.Count; } }
 
         internal Attachment Add(Attachment attachment)
         {
@@ -254,12 +248,10 @@ namespace Microsoft.Office.Interop.Outlook
         internal Attachment(string displayName, byte[] content)
         {
             DisplayName = displayName;
-            FileName = displayName;
             _content = content;
         }
 
         public string DisplayName { get; private set; }
-        public string FileName { get; private set; }
 
         public void SaveAsFile(string Path)
         {

@@ -32,11 +32,9 @@ namespace Microsoft.Office.Core
     {
         private readonly List<CommandBar> _bars = new List<CommandBar>();
 
-        public int Count { get { return _bars.Count; } }
-
         public CommandBar Add(object Name, object Position, object MenuBar, object Temporary)
         {
-            var bar = new CommandBar { Name = (string)Name, Position = (MsoBarPosition)Position };
+            var bar = new CommandBar();
             _bars.Add(bar);
             return bar;
         }
@@ -46,8 +44,6 @@ namespace Microsoft.Office.Core
     {
         private readonly CommandBarControls _controls = new CommandBarControls();
 
-        public string Name { get; set; }
-        public MsoBarPosition Position { get; set; }
         public bool Visible { get; set; }
         public CommandBarControls Controls { get { return _controls; } }
     }
@@ -66,7 +62,6 @@ namespace Microsoft.Office.Core
     {
         public string Caption { get; set; }
         public string Tag { get; set; }
-        public bool Visible { get; set; }
     }
 
     public class CommandBarButton : CommandBarControl
