@@ -707,6 +707,7 @@ _dispatcher.BeginInvoke(new SyncError(OnError), DispatcherPriority.Normal, err.M
                     foreach (var contact in _models)
                     {
                         contact.SyncAllFields();
+                        contact.Contact.Save();
                     }
 
                     InternalContactsChanging = false;
@@ -1086,6 +1087,7 @@ _dispatcher.BeginInvoke(new SyncError(OnError), DispatcherPriority.Normal, err.M
                     foreach (var model in _models)
                     {
                         model.SyncAllFields();
+                        model.Contact.Save();
                     }
                     LogWriteLine(" Done.");
                     _getFromServerThread.SignalDone();
