@@ -161,12 +161,12 @@ namespace FenreNex.Plugin
                 }
                 else
                 {
-                    // Clearing the flag is posted at Background priority on the current
-                    // dispatcher, while setting it takes effect at once. Contact change events
-                    // raised by our own writes are queued at higher priority, so they still see
-                    // the flag set and are not treated as user edits.
+                    // Clearing the flag is posted at Background priority on the add-in's
+                    // dispatcher (Outlook's UI thread), while setting it takes effect at once.
+                    // Contact change events raised by our own writes are queued at higher
+                    // priority, so they still see the flag set and are not treated as user edits.
                     ThreadStart starter = () => { _internalContactsChanging = value; };
-                    Dispatcher.CurrentDispatcher.BeginInvoke(starter, DispatcherPriority.Background);
+                    _dispatcher.BeginInvoke(starter, DispatcherPriority.Background);
                 }
             }
         }
