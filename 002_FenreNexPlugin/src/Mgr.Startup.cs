@@ -43,6 +43,13 @@ namespace FenreNex.Plugin
             _logTraceListener = new TextWriterTraceListener(_logFN);
             Trace.Listeners.Add(_logTraceListener);
             LogWriteLine(string.Format("Connected at {0}.", DateTime.Now.ToString("g")));
+
+            // Outlook calls OnStartupComplete only for add-ins loaded at its own startup; one
+            // connected later (from the COM Add-ins dialog) starts itself here.
+            if (connectMode != ext_ConnectMode.ext_cm_Startup)
+            {
+                OnStartupComplete(ref custom);
+            }
         }
 
         /// <summary>
