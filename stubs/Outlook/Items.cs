@@ -1,6 +1,6 @@
 // Stand-in for Outlook's mail and contact items, their user properties and attachments
 // (Microsoft.Office.Interop.Outlook), kept in memory. A contact's picture is an attachment named
-// ContactPicture.jpg, as in Outlook.
+// ContactPicture.jpg, and an unset text property reads "", as in Outlook.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -81,12 +81,12 @@ namespace Microsoft.Office.Interop.Outlook
         public event ItemEvents_10_ReadEventHandler Read;
 
         /// <summary>"SMTP" for an internet sender, "EX" for an Exchange one.</summary>
-        public string SenderEmailType { get; set; }
-        public string SenderEmailAddress { get; set; }
-        public string SenderName { get; set; }
-        public string Subject { get; set; }
-        public string Body { get; set; }
-        public string HTMLBody { get; set; }
+        public string SenderEmailType { get; set; } = string.Empty;
+        public string SenderEmailAddress { get; set; } = string.Empty;
+        public string SenderName { get; set; } = string.Empty;
+        public string Subject { get; set; } = string.Empty;
+        public string Body { get; set; } = string.Empty;
+        public string HTMLBody { get; set; } = string.Empty;
         public bool UnRead { get; set; }
 
         /// <summary>
@@ -110,35 +110,35 @@ namespace Microsoft.Office.Interop.Outlook
             Birthday = _noDate;
         }
 
-        public string Account { get; set; }
+        public string Account { get; set; } = string.Empty;
         public DateTime Anniversary { get; set; }
-        public string AssistantName { get; set; }
-        public string AssistantTelephoneNumber { get; set; }
+        public string AssistantName { get; set; } = string.Empty;
+        public string AssistantTelephoneNumber { get; set; } = string.Empty;
         public DateTime Birthday { get; set; }
-        public string BusinessAddressCity { get; set; }
-        public string BusinessAddressCountry { get; set; }
-        public string BusinessAddressPostalCode { get; set; }
-        public string BusinessAddressPostOfficeBox { get; set; }
-        public string BusinessAddressState { get; set; }
-        public string BusinessAddressStreet { get; set; }
-        public string BusinessFaxNumber { get; set; }
-        public string BusinessHomePage { get; set; }
-        public string BusinessTelephoneNumber { get; set; }
-        public string CompanyName { get; set; }
-        public string Department { get; set; }
-        public string Email1Address { get; set; }
-        public string FirstName { get; set; }
-        public string LastName { get; set; }
+        public string BusinessAddressCity { get; set; } = string.Empty;
+        public string BusinessAddressCountry { get; set; } = string.Empty;
+        public string BusinessAddressPostalCode { get; set; } = string.Empty;
+        public string BusinessAddressPostOfficeBox { get; set; } = string.Empty;
+        public string BusinessAddressState { get; set; } = string.Empty;
+        public string BusinessAddressStreet { get; set; } = string.Empty;
+        public string BusinessFaxNumber { get; set; } = string.Empty;
+        public string BusinessHomePage { get; set; } = string.Empty;
+        public string BusinessTelephoneNumber { get; set; } = string.Empty;
+        public string CompanyName { get; set; } = string.Empty;
+        public string Department { get; set; } = string.Empty;
+        public string Email1Address { get; set; } = string.Empty;
+        public string FirstName { get; set; } = string.Empty;
+        public string LastName { get; set; } = string.Empty;
         public OlGender Gender { get; set; }
-        public string HomeAddress { get; set; }
-        public string HomeTelephoneNumber { get; set; }
-        public string JobTitle { get; set; }
-        public string MailingAddress { get; set; }
-        public string ManagerName { get; set; }
-        public string MobileTelephoneNumber { get; set; }
-        public string OfficeLocation { get; set; }
-        public string Title { get; set; }
-        public string WebPage { get; set; }
+        public string HomeAddress { get; set; } = string.Empty;
+        public string HomeTelephoneNumber { get; set; } = string.Empty;
+        public string JobTitle { get; set; } = string.Empty;
+        public string MailingAddress { get; set; } = string.Empty;
+        public string ManagerName { get; set; } = string.Empty;
+        public string MobileTelephoneNumber { get; set; } = string.Empty;
+        public string OfficeLocation { get; set; } = string.Empty;
+        public string Title { get; set; } = string.Empty;
+        public string WebPage { get; set; } = string.Empty;
 
         /// <summary>
         /// First and last name; setting it splits the name at its last space, as Outlook does for
