@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Drawing;
 using System.Drawing.Imaging;
@@ -17,13 +18,22 @@ namespace FenreNex.Tests
 {
     /// <summary>
     /// The add-in's own logic under Mono, against the Outlook stand-in; its windows and its start
-    /// inside Outlook don't run here.
+    /// inside Outlook don't run here. Mgr signs in with the stored Credentials, which the setup
+    /// wizard's tests also write.
     /// </summary>
+    [Collection("Credentials")]
     public class AddInTests : IDisposable
     {
-        private readonly System.Collections.Generic.List<ContactViewModel> _models = new System.Collections.Generic.List<ContactViewModel>();
-        private readonly Items _contacts = new Application().GetNamespace("MAPI")
-            .GetDefaultFolder(OlDefaultFolders.olFolderContacts).Items;
+        private const BindingFlags Private = BindingFlags.NonPublic | BindingFlags.Instance;
+        private readonly List<ContactViewModel> _models = new List<ContactViewModel>();
+        private readonly List<Preferences> _settings = new List<Preferences>();
+        private readonly Application _outlook = new Application();
+        private readonly Items _contacts;
+
+        public AddInTests()
+        {
+            _contacts = _outlook.GetNamespace("MAPI").GetDefaultFolder(OlDefaultFolders.olFolderContacts).Items;
+        }
 
         /// <summary>A picture file: a dark disc on white, or the same inverted.</summary>
         private static string Picture(bool inverted)
@@ -48,11 +58,48 @@ namespace FenreNex.Tests
         }
 
         /// <summary>
-        /// Disposing the models deletes the picture files they wrote.
+        /// Mgr as Outlook connects it at startup, signed in as a new account of the server
+        /// replacement. Of OnStartupComplete only what Mono can run is done: the Contacts folder
+        /// and the sync threads.
+        /// </summary>
+        private Mgr Connected(out Preferences settings)
+        {
+            RegisterInfo account = WebServiceClientTests.NewAccount();
+            Assert.True(new Contact().Register(account));
+            Credentials.Email = account.Email;
+            Credentials.Password = account.Password;
+
+            var mgr = new Mgr();
+            Array custom = new object[0];
+            mgr.OnConnection(_outlook, Extensibility.ext_ConnectMode.ext_cm_Startup, null, ref custom);
+            typeof(Mgr).GetProperty("Contacts", Private).SetValue(mgr, _contacts);
+            typeof(Mgr).GetField("_working", Private).SetValue(mgr, true);
+            Call(mgr, "CreateThreads");
+            settings = (Preferences)typeof(Mgr).GetField("_settings", Private).GetValue(mgr);
+            _settings.Add(settings);
+            return mgr;
+        }
+
+        /// <summary>What one of Mgr's threads or events runs.</summary>
+        private static void Call(Mgr mgr, string method, params object[] args)
+        {
+            typeof(Mgr).GetMethod(method, Private).Invoke(mgr, args);
+        }
+
+        private static AddInContact[] OnServer()
+        {
+            var client = new Contact();
+            return client.GetChanges(client.Login(WebClientHelpers.GetInfoForCurrentUser()), DateTime.MinValue.ToString("o"));
+        }
+
+        /// <summary>
+        /// Disposing the models deletes the picture files they wrote; the settings that Mgr saved
+        /// go back to their defaults.
         /// </summary>
         public void Dispose()
         {
             _models.ForEach(m => m.Dispose());
+            _settings.ForEach(s => s.Reset());
         }
 
         private string[] Offered(ContactViewModel model)
@@ -126,26 +173,115 @@ namespace FenreNex.Tests
             Assert.Equal("Senior Sales Manager", john.JobTitle);
             Assert.Equal("217.555.0142", john.BusinessTelephoneNumber);
             Assert.Empty(Offered(model));
+
+            // The Migration window's Save all saves the changed contact.
+            new MigrationViewModel(new ObservableCollection<ContactViewModel> { model }, _contacts, true).SaveChanges();
+            Assert.Contains(john, _contacts.Cast<object>());
         }
 
         [Fact]
-        public void SignatureOfAnUnknownSender_CreatesTheContactWhenSaved()
+        public void Mgr_UploadsEveryContactFirstThenWhatChanged()
+        {
+            Preferences settings;
+            Mgr mgr = Connected(out settings);
+            NewContact("Bob Jones", "Bob.Jones@JonesCo.com").Save();
+            settings.LastSendToServerTime = DateTime.MinValue;
+
+            Call(mgr, "InitialSendToServer");
+            Assert.Equal("bob.jones@jonesco.com", Assert.Single(OnServer()).ItemKey);
+
+            NewContact("Amy Jones", "amy@jonesco.com").Save();
+            Call(mgr, "SendToServerOnce");
+            Assert.Equal(new[] { "amy@jonesco.com", "bob.jones@jonesco.com" }, OnServer().Select(c => c.ItemKey).OrderBy(k => k));
+        }
+
+        [Fact]
+        public void Mgr_AppliesAndSavesServerChangesSilently()
+        {
+            Preferences settings;
+            Mgr mgr = Connected(out settings);
+            ContactItem priya = NewContact("Priya Natarajan", "priya@blueharbor.com");
+            priya.JobTitle = "Operations Manager";
+            priya.Save();
+            // Another computer of the user's changed her title on the server.
+            AddInContact changed = ServerInteractionHelpers.GetAddInContact(priya);
+            changed.JobTitle = "Chief Operating Officer";
+            changed.LastModificationTime = DateTime.UtcNow.AddMinutes(1).ToString("o");
+            var client = new Contact();
+            client.Add(client.Login(WebClientHelpers.GetInfoForCurrentUser()), new[] { changed });
+            var saved = new List<object>();
+            _contacts.ItemChange += saved.Add;
+            settings.AutomaticallyApplyServerChanges = true;
+            settings.LastGetFromServerTime = DateTime.MinValue;
+
+            Call(mgr, "GetFromServerOnce");
+            Assert.Same(priya, Assert.Single(saved));
+            Assert.Equal("Chief Operating Officer", priya.JobTitle);
+        }
+
+        [Fact]
+        public void Mgr_AddsTheFooterOnceBeforeTheClosingTags()
+        {
+            Preferences settings;
+            Mgr mgr = Connected(out settings);
+            var mail = new MailItem { HTMLBody = "<html><body><p>Hi Bob</p></body></html>" };
+
+            Call(mgr, "OnItemSend", mail, false);
+            Call(mgr, "OnItemSend", mail, false);
+            Assert.Equal("<html><body><p>Hi Bob</p><br><I><p><font size=\"1\" face=\"verdana\" color=\"gray\">" +
+                         "FenreNex keeps my business contacts updated</font></p></I></body></html>", mail.HTMLBody);
+        }
+
+        [Fact]
+        public void Mgr_SilentScanSavesKnownAndNewSenders()
+        {
+            Preferences settings;
+            Mgr mgr = Connected(out settings);
+            ContactItem priya = NewContact("Priya Natarajan", "priya@blueharbor.com");
+            priya.Save();
+            Items inbox = _outlook.GetNamespace("MAPI").GetDefaultFolder(OlDefaultFolders.olFolderInbox).Items;
+            foreach (string[] sender in new[]
+            {
+                new[] { "Priya Natarajan", "priya@blueharbor.com", "Director of Operations\nBlue Harbor Logistics Inc.\nOffice: (415) 555-0110\nCell: (415) 555-0188" },
+                new[] { "Omar Haddad", "omar.haddad@cedarworks.com", "Project Manager\nCedar Works Inc.\nPhone: (503) 555-0120\nFax: (503) 555-0121" }
+            })
+            {
+                var mail = (MailItem)inbox.Add(OlItemType.olMailItem);
+                mail.SenderName = sender[0];
+                mail.SenderEmailAddress = sender[1];
+                mail.Body = "Hello,\n\nThe quote is attached.\n\nBest regards,\n" + sender[0] + "\n" + sender[2] + "\n";
+                mail.Save();
+            }
+            var added = new List<object>();
+            var changed = new List<object>();
+            _contacts.ItemAdd += added.Add;
+            _contacts.ItemChange += changed.Add;
+            settings.AutomaticallyApplyScannerChanges = true;
+            settings.LastScanTime = DateTime.MinValue;
+
+            // Under Mono the scan ends in NotImplementedException after the saves, when it posts
+            // the clearing of its own-change flag with a priority.
+            Record.Exception(() => Call(mgr, "ScanSignatures"));
+            Assert.Same(priya, Assert.Single(changed));
+            Assert.Equal("Director of Operations", priya.JobTitle);
+            Assert.Equal("(415) 555-0188", priya.MobileTelephoneNumber);
+            var omar = (ContactItem)Assert.Single(added);
+            Assert.Same(omar, mgr.CreateAddNewContact("Omar.Haddad@cedarworks.com"));
+            Assert.Equal("Project Manager", omar.JobTitle);
+            Assert.Equal("Cedar Works Inc.", omar.CompanyName);
+            Assert.Equal("(503) 555-0121", omar.BusinessFaxNumber);
+        }
+
+        [Fact]
+        public void Mgr_ConnectedAfterOutlookStarted_StartsItself()
         {
             var mgr = new Mgr();
-            typeof(Mgr).GetProperty("Contacts", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(mgr, _contacts);
-            var scanner = new SignatureScanner();
-            scanner.ScanPlainBody(SignatureScannerTests.Letter.Replace("www.acmewidgets.com", "jsmith@acmewidgets.com"));
+            Array custom = new object[0];
 
-            var model = new ContactViewModel(scanner.Signature, null, mgr);
-            Assert.Equal(string.Empty, model.Fields.First().OldValue);
-            model.SyncAllFields();
-            new MigrationViewModel(new ObservableCollection<ContactViewModel> { model }, _contacts, true).SaveChanges();
-
-            ContactItem created = mgr.FindContactByMail("JSmith@acmewidgets.com");
-            Assert.Same(model.Contact, created);
-            Assert.Equal("Acme Widgets Inc.", created.CompanyName);
-            Assert.Equal("(217) 555-0143", created.BusinessFaxNumber);
-            Assert.Same(created, mgr.CreateAddNewContact("jsmith@ACMEWIDGETS.com"));
+            // Under Mono the start stops at the toolbar's picture (olepro32.dll), after the
+            // Contacts folder is hooked.
+            Record.Exception(() => mgr.OnConnection(_outlook, Extensibility.ext_ConnectMode.ext_cm_AfterStartup, null, ref custom));
+            Assert.Same(_contacts, mgr.Contacts);
         }
 
         [Fact]
