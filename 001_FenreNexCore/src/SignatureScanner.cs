@@ -77,7 +77,7 @@ namespace FenreNex.Core
         {
             try
             {
-                using (FileStream fs = File.Open(MailPath, FileMode.Open, FileAccess.ReadWrite))
+                using (FileStream fs = File.Open(MailPath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
                 {
                     EMLReader = new EMLReader(fs);
                     fs.Close();
