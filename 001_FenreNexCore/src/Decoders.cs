@@ -86,16 +86,28 @@ namespace FenreNex.Core
         }
         private static string DecodeMime(string mimeString)
         {
-            mimeString = mimeString.Replace("=\n", "");
+            mimeString = mimeString.Replace("=\r\n", "").Replace("=\n", "");
             System.Text.RegularExpressions.Regex regex =
-                new System.Text.RegularExpressions.Regex("(\\=([0-9A-F][0-9A-F]))",
+                new System.Text.RegularExpressions.Regex("(\\=([0-9A-F][0-9A-F]))+",
                     System.Text.RegularExpressions.RegexOptions.IgnoreCase);
             return regex.Replace(mimeString, HexMatchEvaluator);
         }
+        /// <summary>
+        /// A run of escaped bytes is read as UTF-8, as base64 bodies are; a run that is no valid
+        /// UTF-8 keeps one character per byte.
+        /// </summary>
         static string HexMatchEvaluator(System.Text.RegularExpressions.Match m)
         {
-            int Dec = Convert.ToInt32(m.Groups[2].Value, 16);
-            return Convert.ToChar(Dec).ToString();
+            byte[] bytes = m.Groups[2].Captures.Cast<System.Text.RegularExpressions.Capture>()
+                .Select(c => Convert.ToByte(c.Value, 16)).ToArray();
+            try
+            {
+                return new UTF8Encoding(false, true).GetString(bytes);
+            }
+            catch (DecoderFallbackException)
+            {
+                return new String(bytes.Select(b => Convert.ToChar(b)).ToArray());
+            }
         }
         private static string DecodeBase64(string data)
         {

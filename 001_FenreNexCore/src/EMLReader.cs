@@ -20,7 +20,7 @@ namespace FenreNex.Core
             {
                 text = reader.ReadToEnd();
             }
-            // Decoders.DecodeMime joins soft line breaks written as "=\n" only.
+            // Lines end in "\n" from here on: the header block ends at the first empty line.
             text = text.Replace("\r\n", "\n");
 
             IDictionary<string, string> headers = ReadHeaders(ref text);
