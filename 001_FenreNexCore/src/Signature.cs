@@ -117,7 +117,7 @@ namespace FenreNex.Core
 
          private void CropName()
          {
-             SignatureMaterial = Regex.Replace(SignatureMaterial, FullName, string.Empty);
+             SignatureMaterial = Regex.Replace(SignatureMaterial, Regex.Escape(FullName), string.Empty);
          }
 
          private void CropPhones()
@@ -361,7 +361,7 @@ namespace FenreNex.Core
                  return;
              }
 
-             string senderName = FullName;
+             string senderName = FullName ?? string.Empty;
 
              if (Body.IndexOf(StringResources.from) == Start)
              {
@@ -461,15 +461,19 @@ namespace FenreNex.Core
 
              Match m1 = RegExpLib.newMailStart_From.Match(Body, Start);
              if ( m1.Success && m1.Index > Start )
-                 Body = Body.Substring(Start, m1.Index);
+             {
+                 Body = Body.Substring(Start, m1.Index - Start);
+                 Start = 0;
+             }
 
              m1 = RegExpLib.newMailStart_HYPERLINK.Match(Body, Start);
              if (m1.Success && m1.Index > Start)
              {
                  int lastNewLine = Body.LastIndexOfAny(StringResources.lineBreakDelims, m1.Index);
-                 if ( lastNewLine > 0 )
+                 if ( lastNewLine > Start )
                  {
-                     Body = Body.Substring(Start, lastNewLine);
+                     Body = Body.Substring(Start, lastNewLine - Start);
+                     Start = 0;
                  }
                  else
                  {
@@ -697,7 +701,7 @@ namespace FenreNex.Core
              if (!string.IsNullOrEmpty(phoneString))
              {
                  int zn = SignatureMaterial.LastIndexOfAny(StringResources.lineBreakDelims, m.Index);
-                 SignatureMaterial = SignatureMaterial.Remove(SignatureMaterial.IndexOf(phoneString, zn, 
+                 SignatureMaterial = SignatureMaterial.Remove(SignatureMaterial.IndexOf(phoneString, zn + 1, 
                      StringComparison.OrdinalIgnoreCase), 
                      phoneString.Length);
              }
@@ -881,7 +885,12 @@ namespace FenreNex.Core
 
          private string CropFromDictionary(string dictionary, string charset, bool ignoreCase)
          {
-             return CropFromDictionary(SignatureMaterial, dictionary, charset, ignoreCase);
+             string context = CropFromDictionary(SignatureMaterial, dictionary, charset, ignoreCase);
+             if (context.Length > 0)
+             {
+                 SignatureMaterial = SignatureMaterial.Remove(SignatureMaterial.IndexOf(context), context.Length);
+             }
+             return context;
          }
          private string CropFromDictionary(string source, string dictionary, string charset, bool ignoreCase)
          {
