@@ -23,9 +23,13 @@ namespace FenreNex.Tests
             File.WriteAllText(path, eml.Replace("\n", "\r\n"));
             try
             {
-                var scanner = new SignatureScanner { MailPath = path };
-                scanner.Scan();
-                return scanner.Signature;
+                // Held open by a mail client that lets others read it.
+                using (new FileStream(path, FileMode.Open, FileAccess.ReadWrite, FileShare.Read))
+                {
+                    var scanner = new SignatureScanner { MailPath = path };
+                    scanner.Scan();
+                    return scanner.Signature;
+                }
             }
             finally
             {
@@ -66,6 +70,11 @@ namespace FenreNex.Tests
             AssertJohnSmith(s);
             Assert.StartsWith("\nJohn Smith\nSenior Sales Manager", s.SignatureBody);
             Assert.Null(s.HtmlBody);
+
+            // UTF-8 characters escaped as several bytes.
+            s = ScanFile(From + "Content-Type: text/plain; charset=utf-8\nContent-Transfer-Encoding: quoted-printable\n\n" +
+                         Letter.Replace("Manager\n", "Manager =E2=80=93 Caf=C3=A9 Export\n"));
+            Assert.Contains("Manager \u2013 Caf\u00e9 Export", s.SignatureBody);
         }
 
         [Fact]
@@ -94,6 +103,10 @@ namespace FenreNex.Tests
             Assert.Equal("(217) 555-0199", scanner.Signature.CellPhone);
             Assert.Equal("www.acmewidgets.com", scanner.Signature.WebSite);
             Assert.StartsWith("Best regards,", scanner.Signature.SignatureBody);
+
+            var signature = new Signature();
+            signature.Load(null, null, Letter, null);
+            Assert.Equal("Senior Sales Manager", signature.JobTitle);
         }
 
         [Fact]
@@ -120,6 +133,11 @@ namespace FenreNex.Tests
             scanner.Scan();
             Assert.Equal("john.smith@acmewidgets.com", scanner.Signature.Email);
             Assert.Equal("Senior Sales Manager", scanner.Signature.JobTitle);
+
+            // A display name is text, not a pattern.
+            scanner.MailItem = new MailItem { SenderName = "John Smith :-)", SenderEmailAddress = "john.smith@acmewidgets.com", Body = Letter };
+            scanner.Scan();
+            Assert.Equal("(217) 555-0143", scanner.Signature.Fax);
         }
 
         [Fact]
@@ -169,6 +187,16 @@ namespace FenreNex.Tests
             scanner.Scan();
 
             AssertJohnSmith(scanner.Signature);
+
+            // A forward that opens with its subject, above an earlier mail's headers.
+            const string earlier = "\nFrom: Jane Doe <jane@example.org>\nSent: Friday, December 4, 2026\n\nPlease send the list.\n";
+            body = "-------- Forwarded Message --------\nSubject: Offer\nFrom: John Smith <john.smith@acmewidgets.com>\n\n" + Letter;
+            foreach (string tail in new[] { earlier, earlier.Replace("Jane Doe", "HYPERLINK \"mailto:jane@example.org\" Jane Doe").Replace("Sent", "To") })
+            {
+                scanner.MailItem.Body = body + tail;
+                scanner.Scan();
+                Assert.EndsWith("www.acmewidgets.com\n", scanner.Signature.SignatureBody);
+            }
         }
 
         [Fact]
@@ -185,6 +213,10 @@ namespace FenreNex.Tests
             Assert.Equal("312-555-0101", scanner.Signature.Phone);
             Assert.Equal("312-555-0102", scanner.Signature.Fax);
             Assert.Equal("312-555-0103", scanner.Signature.CellPhone);
+
+            // The labelled number on the first line of the signature.
+            scanner.ScanPlainBody("Hi Ann,\n\nThanks, call my cell 312-555-0101 after lunch.\nBob Jones\n");
+            Assert.Equal("312-555-0101", scanner.Signature.CellPhone);
         }
     }
 }
