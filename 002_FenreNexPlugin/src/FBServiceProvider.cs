@@ -1,4 +1,5 @@
 using System;
+using System.Runtime.CompilerServices;
 using System.Threading;
 using System.Windows.Threading;
 using FenreNex.Core;
@@ -41,9 +42,12 @@ namespace FenreNex.Plugin
             {
                 if (FacebookService != null)
                 {
-                    while (!_friendsLoaded) _waitHandle.WaitOne(100);
+                    // A failed initialization shuts the service down; once its retry has ended
+                    // without a new one, there are no friends to wait for.
+                    while (!_friendsLoaded && (FacebookService != null || _working)) _waitHandle.WaitOne(100);
 
-                    return FacebookService.Friends;
+                    BindingManager service = FacebookService;
+                    return service != null ? service.Friends : null;
                 }
 
                 return null;
@@ -67,6 +71,7 @@ namespace FenreNex.Plugin
             }
         }
 
+        [MethodImpl(MethodImplOptions.Synchronized)]
         public bool LoginToFacebook()
         {
             if (_working)

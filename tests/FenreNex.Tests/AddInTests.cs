@@ -7,6 +7,7 @@ using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using System.Threading.Tasks;
 using Facebook.BindingHelper;
 using FenreNex.Core;
 using FenreNex.Plugin;
@@ -296,6 +297,20 @@ namespace FenreNex.Tests
             model.SyncAllFields();
             Assert.Equal(new DateTime(1985, 3, 9), ann.Birthday);
             Assert.False(ann.HasPicture);
+        }
+
+        [Fact]
+        public async Task FacebookFriends_AreNoLongerAwaitedOnceTheServiceShutsDown()
+        {
+            var provider = new FBServiceProvider(null);
+            provider.Initialize(BindingManager.CreateInstance(new Facebook.Session.ConnectSession("key", "secret")));
+            Task<FacebookContactCollection> friends = Task.Run(() => provider.Friends);
+            await Task.Delay(300);
+
+            // A failed initialization shuts the service down, and the user cancels the new login.
+            provider.Shutdown();
+            Assert.Same(friends, await Task.WhenAny(friends, Task.Delay(5000)));
+            Assert.Null(await friends);
         }
 
         [Fact]
