@@ -1,4 +1,5 @@
 using System;
+using System.Runtime.CompilerServices;
 using System.Threading;
 
 namespace FenreNex.Plugin.SyncThreads
@@ -39,6 +40,11 @@ namespace FenreNex.Plugin.SyncThreads
         public Thread Thread { get; protected set; }
         public AutoResetEvent WaitHandle { get; protected set; }
 
+        /// <summary>
+        /// Synchronized, so a timer call and a direct call at the same moment can't both see
+        /// Working false and start two runs.
+        /// </summary>
+        [MethodImpl(MethodImplOptions.Synchronized)]
         public virtual void Start(ThreadStart threadProc, bool background, ThreadPriority priority)
         {
             // When the parent is not working, no new run starts, and WaitForFinish returns at once
