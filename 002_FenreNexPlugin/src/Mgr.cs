@@ -89,7 +89,7 @@ namespace FenreNex.Plugin
 
         private delegate void SyncError(string err, string threadId);
 
-        private delegate void MigrationFormAction(SyncThread thread, bool signatures);
+        private delegate void MigrationFormAction(SyncThread thread, bool signatures, ObservableCollection<ContactViewModel> models);
 
         private ObservableCollection<ContactViewModel> _models;
         private FacebookInterval _facebookInterval;
@@ -352,18 +352,19 @@ _scanSignatureThread.Start(ScanReadMail, false, ThreadPriority.Lowest);
             }
         }
 
-        private void ShowMigrationForm(SyncThread thread, bool signatures)
+        private void ShowMigrationForm(SyncThread thread, bool signatures, ObservableCollection<ContactViewModel> models)
         {
             try
             {
-                // If there are no changes, no window is shown, but the thread is still signalled
-                // in the finally block.
-                if (_models.Count > 0)
+                // The models come with the post, as the scan, server and Facebook threads each
+                // post their own. If there are no changes, no window is shown, but the thread is
+                // still signalled in the finally block.
+                if (models.Count > 0)
                 {
                     // Edits the user accepts in the window are our own writes. The flag stops
                     // OnContactsChanged from sending them on as user changes.
                     InternalContactsChanging = true;
-                    var form = new MigrationWnd(_models, Contacts, signatures);
+                    var form = new MigrationWnd(models, Contacts, signatures);
                     var helper = new WindowInteropHelper(form);
                     helper.Owner = GetActiveWindow();
                     form.ShowDialog();
@@ -719,7 +720,7 @@ _dispatcher.BeginInvoke(new SyncError(OnError), DispatcherPriority.Normal, err.M
                     LogWrite("Starting migration of scanned signatures...");
                     // The review window runs on the UI dispatcher. ShowMigrationForm signals the
                     // scan thread when it closes, so it is not signalled here.
-                    _dispatcher.BeginInvoke(new MigrationFormAction(ShowMigrationForm), DispatcherPriority.Normal, _scanSignatureThread, true);
+                    _dispatcher.BeginInvoke(new MigrationFormAction(ShowMigrationForm), DispatcherPriority.Normal, _scanSignatureThread, true, _models);
                     LogWriteLine(" Done.");
                 }
             }
@@ -795,6 +796,8 @@ _dispatcher.BeginInvoke(new SyncError(OnError), DispatcherPriority.Normal, err.M
                 catch (Exception err)
                 {
                     _dispatcher.BeginInvoke(new SyncError(OnError), DispatcherPriority.Normal, err.Message, ThreadIds.svrThread);
+                    // A partial list is not sent: the caller keeps its last send time for a retry.
+                    throw;
                 }
             }
 
@@ -1097,7 +1100,7 @@ _dispatcher.BeginInvoke(new SyncError(OnError), DispatcherPriority.Normal, err.M
                     LogWrite("Starting migration of server side changes...");
                     // The window signals this thread when it closes, so no SignalDone call is made
                     // on this branch.
-                    _dispatcher.BeginInvoke(new MigrationFormAction(ShowMigrationForm), DispatcherPriority.Normal, _getFromServerThread, false);
+                    _dispatcher.BeginInvoke(new MigrationFormAction(ShowMigrationForm), DispatcherPriority.Normal, _getFromServerThread, false, _models);
                     LogWriteLine(" Done.");
                 }
             }
@@ -1284,8 +1287,12 @@ _dispatcher.BeginInvoke(new SyncError(OnError), DispatcherPriority.Normal, err.M
                             // The contact is copied into an AddInContact before the COM object is
                             // released, so the send thread never touches the released item.
                             _changedContact = ServerInteractionHelpers.GetAddInContact(contact);
-                            Marshal.FinalReleaseComObject(contact);
-                            GC.Collect();
+                            // When the Facebook sync below reads the item too, it releases it.
+                            if (!_settings.FacebookIntegrationEnabled || _settings.FacebookInterval != FacebookInterval.onCreateContact)
+                            {
+                                Marshal.FinalReleaseComObject(contact);
+                                GC.Collect();
+                            }
                         }
                     }
                     catch (Exception)
@@ -1402,7 +1409,7 @@ _scanSignatureThread.Start(ScanSignatures);
                 _models = LoadModel(Contacts, _fbServiceProvider.Friends);
                 LogWriteLine(string.Format("FB contacts acquiring done. Found {0} changes.", _models.Count));
 
-                _dispatcher.BeginInvoke(new MigrationFormAction(ShowMigrationForm), DispatcherPriority.Normal, _facebookThread, false);
+                _dispatcher.BeginInvoke(new MigrationFormAction(ShowMigrationForm), DispatcherPriority.Normal, _facebookThread, false, _models);
 
                 // The time is recorded once the window has been queued, not when the user finishes
                 // reviewing.
@@ -1471,12 +1478,13 @@ _scanSignatureThread.Start(ScanSignatures);
                 }
                 else
                 {
+                    _models = new ObservableCollection<ContactViewModel>();
                     LogWriteLine("No one change is found, nothing to sync.");
                 }
 
                 // The window is posted even when no contacts changed. ShowMigrationForm shows
                 // nothing if there are no models.
-                _dispatcher.BeginInvoke(new MigrationFormAction(ShowMigrationForm), DispatcherPriority.Normal, _facebookThread, false);
+                _dispatcher.BeginInvoke(new MigrationFormAction(ShowMigrationForm), DispatcherPriority.Normal, _facebookThread, false, _models);
 
                 _settings.LastFacebookSyncTime = DateTime.UtcNow;
             }
