@@ -64,7 +64,7 @@ namespace FenreNex.Plugin
         private static extern bool SetWindowPlacement(IntPtr hWnd, [In] ref WINDOWPLACEMENT lpwndpl);
 
         [DllImport("user32.dll")]
-        private static extern bool GetWindowPlacement(IntPtr hWnd, out WINDOWPLACEMENT lpwndpl);
+        private static extern bool GetWindowPlacement(IntPtr hWnd, ref WINDOWPLACEMENT lpwndpl);
                 
         #region PersistWindowPlacementCategory
 
@@ -149,10 +149,12 @@ namespace FenreNex.Plugin
 
         private static void SaveWindowState(Window window)
         {
-            WINDOWPLACEMENT wp;
+            // GetWindowPlacement too requires length to hold the structure size.
+            WINDOWPLACEMENT wp = new WINDOWPLACEMENT();
+            wp.length = Marshal.SizeOf(typeof(WINDOWPLACEMENT));
             IntPtr hwnd = new WindowInteropHelper(window).Handle;
 
-            GetWindowPlacement(hwnd, out wp);
+            GetWindowPlacement(hwnd, ref wp);
             
             var settings = GetSettings(window);
             settings.WindowPlacement = wp;
