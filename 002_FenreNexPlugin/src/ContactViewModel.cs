@@ -620,9 +620,11 @@ namespace FenreNex.Plugin
             if (!string.IsNullOrEmpty(value))
             {
                 _contact.AddPicture(value);
-                // The previous local file is kept in _postPicturePath so Dispose can delete it
-                // after the new path replaces it.
-                _postPicturePath = _outlookContactPhotoLocalPath;
+                // The first replaced local file, the exported Outlook picture, is kept in
+                // _postPicturePath so Dispose can delete it; later ones are this view's own
+                // downloads, which Dispose deletes anyway.
+                if (string.IsNullOrEmpty(_postPicturePath))
+                    _postPicturePath = _outlookContactPhotoLocalPath;
                 // The cache now points at the file just added, so GetPicture does not export the
                 // contact picture again.
                 _outlookContactPhotoLocalPath = value;
@@ -652,6 +654,8 @@ namespace FenreNex.Plugin
             // Fields are disposed before their temporary photo files are deleted.
             foreach (var f in this.Fields)
                 f.Dispose();
+            if (_mgr != null)
+                _mgr.OnAddedNewContact -= new Mgr.AddedNewContact(OnAddedNewContact);
             // Removes every temporary picture file this view made or replaced: the Outlook copy,
             // the replaced one, and the Facebook and server downloads.
             DeleteFileIfValid(_outlookContactPhotoLocalPath);

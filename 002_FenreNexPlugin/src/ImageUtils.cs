@@ -18,7 +18,7 @@ namespace FenreNex.Plugin
 
         /// <summary>
         /// Returns an empty string when there is no picture or on any failure; the temp file is
-        /// left on disk.
+        /// deleted once read.
         /// </summary>
         public static string GetContactPictureToBase64String(ContactItem c)
         {
@@ -39,6 +39,7 @@ namespace FenreNex.Plugin
                         }
                         st = System.Convert.ToBase64String(b.ToArray());
                     }
+                    File.Delete(img_filename);
                 }
             }
             catch { }
@@ -115,19 +116,22 @@ namespace FenreNex.Plugin
                 // false.
                 req.Timeout = 30000;
 
-                HttpWebResponse res = req.GetResponse() as HttpWebResponse;
-                Stream inputStream = res.GetResponseStream();
+                using (HttpWebResponse res = req.GetResponse() as HttpWebResponse)
+                using (Stream inputStream = res.GetResponseStream())
+                {
+                    System.Drawing.Image img;
+                    img = System.Drawing.Image.FromStream(inputStream);
 
-                System.Drawing.Image img;
-                img = System.Drawing.Image.FromStream(inputStream);
+                    using (Stream outStream = System.IO.File.Create(localFilename))
+                    {
+                        // Re-encodes whatever format was downloaded as JPEG.
+                        img.Save(outStream, System.Drawing.Imaging.ImageFormat.Jpeg);
 
-                Stream outStream = System.IO.File.Create(localFilename);
-                // Re-encodes whatever format was downloaded as JPEG.
-                img.Save(outStream, System.Drawing.Imaging.ImageFormat.Jpeg);
-
-                outStream.Close();
-                inputStream.Close();
-                img.Dispose();
+                        outStream.Close();
+                    }
+                    inputStream.Close();
+                    img.Dispose();
+                }
             }
             catch { return false; }
             return true;

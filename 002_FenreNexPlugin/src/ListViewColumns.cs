@@ -27,8 +27,8 @@ namespace FenreNex.Plugin
          obj.SetValue(StretchProperty, value);
       }
       /// <summary>
-      /// Hooks the events from coercion; handlers are added each time a value is coerced, so a
-      /// repeated coercion repeats the resizing work.
+      /// Hooks the events from coercion when the value is true; handlers are added each time
+      /// true is coerced, so a repeated coercion repeats the resizing work.
       /// </summary>
       public static object OnCoerceStretch(DependencyObject source,
                                                    object value)
@@ -37,6 +37,11 @@ namespace FenreNex.Plugin
          if (lv == null)
          {
             throw new ArgumentException("This property may only be used on ListViews");
+         }
+
+         if (!(bool)value)
+         {
+            return value;
          }
 
          // We need to do the virst column adjust after the list has been fully loaded

@@ -79,7 +79,8 @@ namespace FenreNex.Plugin
                 Int32 selectedIndex = Model.Contacts.IndexOf(Model.SelectedContact);
                 
                 // remove selected one
-                Model.Contacts.Remove(Model.SelectedContact);
+                ContactViewModel removed = Model.SelectedContact;
+                Model.Contacts.Remove(removed);
 
                 // When the removed contact was last, the index equals the new count and the
                 // previous contact is chosen instead.
@@ -93,6 +94,9 @@ namespace FenreNex.Plugin
                     // remove semantic: select previous one
                     Model.SelectedContact = Model.Contacts[--selectedIndex];
                 }
+
+                // Closing disposes only the contacts still listed.
+                removed.Dispose();
             }
         }
 
