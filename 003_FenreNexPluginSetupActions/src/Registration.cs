@@ -1,6 +1,7 @@
 using System;
 using System.ComponentModel;
 using System.Drawing;
+using System.Threading;
 using System.Windows.Forms;
 using FenreNex.WebServiceClient;
 
@@ -21,7 +22,13 @@ namespace FenreNex.Plugin.SetupActions
 		: base( wizardForm )
 		{
 			Contact client = new Contact( );
-			client.IsValidUserName( string.Empty );
+			// A first request off the UI thread; when the service can't be reached, the wizard still
+			// opens, and Next or Check reports it.
+			ThreadPool.QueueUserWorkItem( state =>
+			{
+				try { client.IsValidUserName( string.Empty ); }
+				catch ( Exception ) { }
+			} );
 			// Handlers are attached once, so every request made through webClient reports back to
 			// the same three methods.
 			client.IsValidUserNameCompleted += new IsValidUserNameCompletedEventHandler( contact_IsValidUserNameCompleted );
@@ -108,9 +115,9 @@ namespace FenreNex.Plugin.SetupActions
 			WizardForm.EnableNext( false );
 			UseWaitCursor = true;
 
-			var asyncWorker = new BackgroundWorker( );
-			asyncWorker.DoWork += new DoWorkEventHandler( worker_DoNext );
-			asyncWorker.RunWorkerAsync( );
+			// The request is started on the UI thread, so its completion handlers run there too; it
+			// doesn't wait for the service.
+			worker_DoNext( this, null );
 
 			// Always returns false: the wizard only advances when a completion handler calls
 			// WizardForm.Next after the service accepts the details.
@@ -257,9 +264,7 @@ namespace FenreNex.Plugin.SetupActions
 			buttonCheckUserName.Enabled = false;
 			UseWaitCursor = true;
 
-			var asyncWorker = new BackgroundWorker( );
-			asyncWorker.DoWork += new DoWorkEventHandler( worker_IsNameValid );
-			asyncWorker.RunWorkerAsync( );
+			worker_IsNameValid( this, null );
 		}
 
 		private void worker_IsNameValid( object sender, DoWorkEventArgs e )

@@ -1,5 +1,6 @@
 using System;
 using System.Collections;
+using System.Collections.Concurrent;
 using System.Configuration.Install;
 using System.Linq;
 using System.Threading;
@@ -20,20 +21,29 @@ namespace FenreNex.Tests
     {
         private sealed class Wizard : IDisposable
         {
-            private readonly Thread _installer;
+            /// <summary>
+            /// One installer thread for every wizard, as in the one install of a process: Mono
+            /// posts the completions of all UI threads to the first one.
+            /// </summary>
+            private static readonly BlockingCollection<Action> Installer = new BlockingCollection<Action>();
+
+            static Wizard()
+            {
+                new Thread(() => { foreach (Action install in Installer.GetConsumingEnumerable()) install(); }) { IsBackground = true }.Start();
+            }
+
             public SetupForm Form;
             public Exception InstallError;
             public volatile bool Ended;
 
             public Wizard()
             {
-                _installer = new Thread(() =>
+                Installer.Add(() =>
                 {
                     try { new SetupInstaller().Install(new Hashtable()); }
                     catch (Exception e) { InstallError = e; }
                     Ended = true;
                 });
-                _installer.Start();
                 Assert.True(WaitFor(() => (Form = OpenForms().OfType<SetupForm>().FirstOrDefault()) != null && Form.Visible));
             }
 
@@ -67,21 +77,24 @@ namespace FenreNex.Tests
                 }));
             }
 
-            /// <summary>Waits for a message box over the wizard, and closes it.</summary>
+            /// <summary>Waits for a message box over the wizard, on the wizard's thread, and closes it.</summary>
             public bool MessageBoxShown(int ms = 15000)
             {
                 Form box = null;
                 if (!WaitFor(() => (box = OpenForms().FirstOrDefault(f => !(f is SetupForm) && f.Visible)) != null, ms))
                     return false;
+                Func<int> thread = () => Thread.CurrentThread.ManagedThreadId;
+                object boxThread = box.Invoke(thread);
                 box.Invoke(new Action(box.Close));
+                Assert.Equal(Form.Invoke(thread), boxThread);
                 return true;
             }
 
             public void Dispose()
             {
                 if (!Ended)
-                    Form.Invoke(new Action(Form.Close));
-                _installer.Join(10000);
+                    Click("_buttonCancel");
+                WaitFor(() => Ended, 10000);
             }
 
             private static Form[] OpenForms()
@@ -144,6 +157,33 @@ namespace FenreNex.Tests
             }
             Assert.Equal(account.Email, Credentials.Email);
             Assert.Equal("Pass-9", Credentials.Password);
+        }
+
+        [Fact]
+        public void ServerOutOfReach_WizardStartsAndNextReportsIt()
+        {
+            var settings = (System.Configuration.ApplicationSettingsBase)typeof(Credentials).Assembly
+                .GetType("FenreNex.Core.Properties.Settings").GetProperty("Default").GetValue(null);
+            object address = settings["FenreNex_WebServiceClient_Contact"];
+            settings["FenreNex_WebServiceClient_Contact"] = "http://127.0.0.1:9/Contact.asmx";
+            try
+            {
+                using (var w = new Wizard())
+                {
+                    w.Click("buttionLogin");
+                    w.Type("textExistingEmail", "ann@example.org");
+                    w.Type("textExistingPassword", "Pass-9");
+                    w.Click("_buttonNext");
+                    Assert.True(w.MessageBoxShown());
+                    Assert.False(w.Ended);
+                    w.Click("_buttonCancel");
+                    Assert.True(WaitFor(() => w.Ended));
+                }
+            }
+            finally
+            {
+                settings["FenreNex_WebServiceClient_Contact"] = address;
+            }
         }
 
         [Fact]

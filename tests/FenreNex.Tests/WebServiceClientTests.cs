@@ -10,6 +10,7 @@ namespace FenreNex.Tests
     /// The web service client against the server replacement (stubs/FenreNexServer), which
     /// .ci/run starts at the client's default address.
     /// </summary>
+    [Collection("Credentials")]
     public class WebServiceClientTests
     {
         private readonly Contact _client = new Contact();
