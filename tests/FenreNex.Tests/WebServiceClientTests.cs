@@ -8,7 +8,8 @@ namespace FenreNex.Tests
 {
     /// <summary>
     /// The web service client against the server replacement (stubs/FenreNexServer), which
-    /// .ci/run starts at the client's default address.
+    /// .ci/run starts at the client's default address. In the wizard's collection, as one of its
+    /// tests moves that address for a while.
     /// </summary>
     [Collection("Credentials")]
     public class WebServiceClientTests
