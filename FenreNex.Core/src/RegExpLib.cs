@@ -20,9 +20,9 @@ namespace FenreNex.Core
         public static Regex emailFull = new Regex(@"^\s*<?(mailto:)?" + emailPattern + @">?\s*$", RegexOptions.IgnoreCase);
 
         /// <summary>
-        /// Splits an address into the mailbox and the domain ("domen").
+        /// Splits an address into the mailbox and the domain.
         /// </summary>
-        public static Regex emailParse = new Regex(@"^\s*<?(?<user>[^@\s<]+)@(?<domen>[^@\s>]+)>?\s*$", RegexOptions.IgnoreCase);
+        public static Regex emailParse = new Regex(@"^\s*<?(?<user>[^@\s<]+)@(?<domain>[^@\s>]+)>?\s*$", RegexOptions.IgnoreCase);
 
         /// <summary>
         /// A web address with its scheme or a "www." host.

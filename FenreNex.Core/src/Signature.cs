@@ -197,7 +197,7 @@ namespace FenreNex.Core
                              string streetFullmatch = GetContext(streetCode, streetLine);
                              if (string.IsNullOrEmpty(streetFullmatch) )
                              {
-                                 streetFullmatch = streetCode.ToString();
+                                 streetFullmatch = streetCode;
                              }
 
                              ContactZoneStart = SignatureMaterial.IndexOf(streetLine);
@@ -234,18 +234,18 @@ namespace FenreNex.Core
                  Match emailMatch = RegExpLib.emailParse.Match(Email);
                  if (emailMatch.Success)
                  {
-                     string domen = emailMatch.Groups["domen"].Value;
-                     string[] parts = domen.Split(new char[] { '.' });
-                     domen = parts[0];
-                     if (domen.Length > 0)
+                     string domain = emailMatch.Groups["domain"].Value;
+                     string[] parts = domain.Split(new char[] { '.' });
+                     domain = parts[0];
+                     if (domain.Length > 0)
                      {
-                         emailMatch = Regex.Match(SignatureMaterial, domen, RegexOptions.IgnoreCase);
-                         string foundDomen = null;
+                         emailMatch = Regex.Match(SignatureMaterial, domain, RegexOptions.IgnoreCase);
+                         string foundDomain = null;
                          int foundIndex = -1;
                          if (emailMatch.Success)
                          {
                              foundIndex = emailMatch.Index;
-                             foundDomen = domen;
+                             foundDomain = domain;
                          }
                          else
                          {
@@ -259,31 +259,31 @@ namespace FenreNex.Core
                              {
                                  if (token.Length >= 4)
                                  {
-                                     if (domen.IndexOf(token, StringComparison.OrdinalIgnoreCase) >= 0)
+                                     if (domain.IndexOf(token, StringComparison.OrdinalIgnoreCase) >= 0)
                                      {
                                          foundIndex = SignatureMaterial.IndexOf(token);
-                                         foundDomen = token;
+                                         foundDomain = token;
                                          tokenCount++;
                                      }
                                      else if (tokenCount > best)
                                      {
                                          best = tokenCount; tokenCount = 0;
-                                         bestPos = foundIndex; bestDom = foundDomen;
+                                         bestPos = foundIndex; bestDom = foundDomain;
                                      }
                                  }
                              }
                              if (tokenCount > best)
                              {
                                  best = tokenCount; tokenCount = 0;
-                                 bestPos = foundIndex; bestDom = foundDomen;
+                                 bestPos = foundIndex; bestDom = foundDomain;
                              }
                              foundIndex = bestPos;
-                             foundDomen = bestDom;
+                             foundDomain = bestDom;
                          }
                          if (foundIndex >= 0)
                          {
                              string matchLine = GetContextLine(SignatureMaterial, foundIndex);
-                             Company = GetContext(foundDomen, matchLine);
+                             Company = GetContext(foundDomain, matchLine);
                              if (!string.IsNullOrEmpty(Company) )
                              {
                                  SignatureMaterial = SignatureMaterial.Remove(SignatureMaterial.IndexOf(Company),
@@ -505,16 +505,16 @@ namespace FenreNex.Core
                  return;
              }
 
-             int premPos = Body.IndexOf(StringResources.confidential, Start, StringComparison.OrdinalIgnoreCase);
-             if ( premPos > 0 && premPos < End )
+             int disclaimerPos = Body.IndexOf(StringResources.confidential, Start, StringComparison.OrdinalIgnoreCase);
+             if ( disclaimerPos > 0 && disclaimerPos < End )
              {
-                 End = premPos;
+                 End = disclaimerPos;
              }
 
-             premPos = Body.IndexOf(StringResources.notice, Start, StringComparison.OrdinalIgnoreCase);
-             if ( premPos > 0 && premPos < End )
+             disclaimerPos = Body.IndexOf(StringResources.notice, Start, StringComparison.OrdinalIgnoreCase);
+             if ( disclaimerPos > 0 && disclaimerPos < End )
              {
-                 End = premPos;
+                 End = disclaimerPos;
              }
              if ( Start >= 0 && End > Start )
              {
@@ -547,7 +547,6 @@ namespace FenreNex.Core
          private bool DetectSignatureKeywords()
          {
              int linepos = 0;
-             string str = string.Empty;
              string keywords = Resources.signature_keywords;
              string strTrimmed = GetLine(keywords, ref linepos);
 
@@ -700,30 +699,29 @@ namespace FenreNex.Core
              matchtoString = GetContext(m.ToString(), matchLine, StringResources.phoneCharset, StringResources.phoneDelims);
              if (!string.IsNullOrEmpty(phoneString))
              {
-                 int zn = SignatureMaterial.LastIndexOfAny(StringResources.lineBreakDelims, m.Index);
-                 SignatureMaterial = SignatureMaterial.Remove(SignatureMaterial.IndexOf(phoneString, zn + 1, 
+                 int lineBreak = SignatureMaterial.LastIndexOfAny(StringResources.lineBreakDelims, m.Index);
+                 SignatureMaterial = SignatureMaterial.Remove(SignatureMaterial.IndexOf(phoneString, lineBreak + 1, 
                      StringComparison.OrdinalIgnoreCase), 
                      phoneString.Length);
              }
              SignatureMaterial = SignatureMaterial.Replace(matchtoString, "");
-             int etalon = 0;
-             int testing = 0;
+             int openingBrackets = 0;
+             int closingBrackets = 0;
              foreach (char ch in matchtoString)
              {
                  switch (ch)
                  {
                      case '(':
-                         etalon++;
+                         openingBrackets++;
                          break;
                      case ')':
-                         testing++;
+                         closingBrackets++;
                          break;
                  }
              }
-             if (etalon != testing)
+             if (openingBrackets != closingBrackets)
              {
-                 char[] trimthings = new char[] { ')', '(' };
-                 matchtoString = matchtoString.Trim(trimthings);
+                 matchtoString = matchtoString.Trim(')', '(');
              }
              matchtoString = matchtoString.Replace("( ", "(");
              matchtoString = matchtoString.Replace(" )", ")");
@@ -869,15 +867,13 @@ namespace FenreNex.Core
 
          private string GetContext(string match, string line, string charset, char[] delims)
          {
-             string context;
              string[] contexts = Regex.Split(line, charset, RegexOptions.IgnoreCase);
              foreach (string cont in contexts)
              {
                  int m = cont.IndexOf(match, StringComparison.OrdinalIgnoreCase);
                  if (m >= 0)
                  {
-                     context = cont.Trim(delims);
-                     return context;
+                     return cont.Trim(delims);
                  }
              }
              return string.Empty;
