@@ -7,49 +7,46 @@ namespace FenreNex.Core
 {
     static class Decoders
     {
-        private static byte[] dv = {0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00};
-        private static string encrypt = "YOUR_KEY";
+        private static byte[] iv = {0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00};
+        private static string key = "YOUR_KEY";
 
         public static string Decrypt(string str)
         {
-            return Decrypt(str, encrypt);
+            return Decrypt(str, key);
         }
 
         public static string Encrypt(string strText)
         {
-            return Encrypt(strText, encrypt);
+            return Encrypt(strText, key);
         }
 
         /// <summary>
         /// Decrypt given string with key.
         /// </summary>
-        private static string Decrypt(String strText, string strEncrypt)
+        private static string Decrypt(String strText, string strKey)
         {
-            var byKey = new byte[] { };
-            byKey = System.Text.Encoding.UTF8.GetBytes(strEncrypt.Substring(0, 8));
+            byte[] byKey = System.Text.Encoding.UTF8.GetBytes(strKey.Substring(0, 8));
             var des = new DESCryptoServiceProvider();
             byte[] inputByteArray = Convert.FromBase64String(strText);
 
             var ms = new System.IO.MemoryStream();
-            var cs = new CryptoStream(ms, des.CreateDecryptor(byKey, dv), CryptoStreamMode.Write);
+            var cs = new CryptoStream(ms, des.CreateDecryptor(byKey, iv), CryptoStreamMode.Write);
             cs.Write(inputByteArray, 0, inputByteArray.Length);
             cs.FlushFinalBlock();
-            var encoding = System.Text.Encoding.UTF8;
-            return encoding.GetString(ms.ToArray());
+            return System.Text.Encoding.UTF8.GetString(ms.ToArray());
         }
 
         /// <summary>
         /// Encrypt given string with key.
         /// </summary>
-        private static string Encrypt(String strText, string strEncrypt)
+        private static string Encrypt(String strText, string strKey)
         {
-            var byKey = new byte[] { };
-            byKey = System.Text.Encoding.UTF8.GetBytes(strEncrypt.Substring(0, 8));
+            byte[] byKey = System.Text.Encoding.UTF8.GetBytes(strKey.Substring(0, 8));
             DESCryptoServiceProvider des = new DESCryptoServiceProvider();
             byte[] inputByteArray = System.Text.Encoding.UTF8.GetBytes(strText);
 
             System.IO.MemoryStream ms = new System.IO.MemoryStream();
-            CryptoStream cs = new CryptoStream(ms, des.CreateEncryptor(byKey, dv), CryptoStreamMode.Write);
+            CryptoStream cs = new CryptoStream(ms, des.CreateEncryptor(byKey, iv), CryptoStreamMode.Write);
             cs.Write(inputByteArray, 0, inputByteArray.Length);
             cs.FlushFinalBlock();
             return Convert.ToBase64String(ms.ToArray());
@@ -120,8 +117,7 @@ namespace FenreNex.Core
                 int charCount = utf8Decode.GetCharCount(todecode_byte, 0, todecode_byte.Length);
                 char[] decoded_char = new char[charCount];
                 utf8Decode.GetChars(todecode_byte, 0, todecode_byte.Length, decoded_char, 0);
-                string result = new String(decoded_char);
-                return result;
+                return new String(decoded_char);
             }
             catch (Exception e)
             {
