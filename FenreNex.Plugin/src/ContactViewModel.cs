@@ -72,8 +72,8 @@ namespace FenreNex.Plugin
             // The photo row is added only when the server holds a picture, so the field list
             // changes in length from one server contact to another.
             if(!string.IsNullOrEmpty(c.Picture))
-            _fields.Add(new PhotoFieldViewModel(this, "Photo", GetServerPhoto, (v) => { }, GetPicture, SetPicture));
-             _fields.Add(new FieldViewModel(this, "Account", () => c.Account, (v) => { c.Account = v; }, GetAccount, SetAccount));
+                _fields.Add(new PhotoFieldViewModel(this, "Photo", GetServerPhoto, (v) => { }, GetPicture, SetPicture));
+            _fields.Add(new FieldViewModel(this, "Account", () => c.Account, (v) => { c.Account = v; }, GetAccount, SetAccount));
             _fields.Add(new FieldViewModel(this, "Anniversary", GetAnniversaryFromServerData, SetAnniversaryFromServerData, GetAnniversary, SetAnniversary));
             _fields.Add(new FieldViewModel(this, "Assistant Name", () => c.AssistantName, (v) => { c.AssistantName = v; }, GetAssistantName, SetAssistantName));
             _fields.Add(new FieldViewModel(this, "Assistant Telephone Number", () => c.AssistantTelephoneNumber, (v) => { c.AssistantTelephoneNumber = v; }, GetAssistantTelephoneNumber, SetAssistantTelephoneNumber));
@@ -312,7 +312,7 @@ namespace FenreNex.Plugin
                 return string.Empty;
             // A date in year 4501 is shown as empty; any other date is shown with the short "g"
             // pattern.
-            if (_contact.Anniversary.Year != 4501)
+            if (_contact.Anniversary.Year != OutlookEmptyDate.Year)
             {
                 return _contact.Anniversary.ToString("g");
             }
@@ -335,8 +335,7 @@ namespace FenreNex.Plugin
         {
             if (!String.IsNullOrEmpty(_addinContact.Anniversary))
             {
-                DateTime server = DateTime.Parse(_addinContact.Anniversary);
-                var d = server.ToUniversalTime();
+                var d = DateTime.Parse(_addinContact.Anniversary).ToUniversalTime();
                 // A server date equal to ServerEmptyDate, compared after conversion to UTC, counts
                 // as no value and shows as an empty string rather than a formatted date.
                 if(d == ServerEmptyDate)
@@ -346,7 +345,7 @@ namespace FenreNex.Plugin
                 // Besides the empty marker, DateTime.MinValue and any date in year 4501 also show
                 // as empty; anything else is turned back to local time and formatted with the
                 // short "g" pattern.
-                if (d > DateTime.MinValue && d.Year != 4501)
+                if (d > DateTime.MinValue && d.Year != OutlookEmptyDate.Year)
                     return d.ToLocalTime().ToString("g");
             }
             return string.Empty;
@@ -357,22 +356,22 @@ namespace FenreNex.Plugin
             {
                 // The value typed or copied in is read in local time and stored in UTC, so the
                 // server string keeps one time base whatever the user's zone.
-                DateTime asDara = DateTime.Parse(value).ToUniversalTime();
+                DateTime asDate = DateTime.Parse(value).ToUniversalTime();
                 // Returning here leaves the stored server value as it was, unlike the branch
                 // below, which clears it.
-                if (asDara == ServerEmptyDate) return;
-                if(asDara > DateTime.MinValue && asDara.Year != 4501)
+                if (asDate == ServerEmptyDate) return;
+                if(asDate > DateTime.MinValue && asDate.Year != OutlookEmptyDate.Year)
                 {
                      // Stored in the round-trip "o" format so that a later DateTime.Parse in
                      // GetAnniversaryFromServerData reads back the same instant.
-                     _addinContact.Anniversary = asDara.ToString("o");
+                     _addinContact.Anniversary = asDate.ToString("o");
                      return;
                 }
             }
             // Empty input, DateTime.MinValue and year-4501 dates all end here and clear the server
             // value.
             _addinContact.Anniversary = string.Empty;
-    }
+        }
         private string GetAssistantName()
         {
             return ContactGetter(() => { return _contact.AssistantName ; });
@@ -393,7 +392,7 @@ namespace FenreNex.Plugin
         {
             if (_contact == null)
                 return string.Empty;
-            if (_contact.Birthday.Year != 4501)
+            if (_contact.Birthday.Year != OutlookEmptyDate.Year)
             {
                 return _contact.Birthday.ToString("g");
             }
@@ -403,15 +402,14 @@ namespace FenreNex.Plugin
         {
             if (!String.IsNullOrEmpty(_addinContact.Birthday))
             {
-                DateTime server = DateTime.Parse(_addinContact.Birthday);
-                var d = server.ToUniversalTime();
+                var d = DateTime.Parse(_addinContact.Birthday).ToUniversalTime();
                 // Same empty-date rules as GetAnniversaryFromServerData: the marker, MinValue and
                 // year 4501 all show as empty.
                 if(d ==ServerEmptyDate)
                 {
                     return string.Empty;
                 }
-                if (d > DateTime.MinValue && d.Year != 4501)
+                if (d > DateTime.MinValue && d.Year != OutlookEmptyDate.Year)
                     return d.ToLocalTime().ToString("g");
             }
             return string.Empty;
@@ -421,13 +419,13 @@ namespace FenreNex.Plugin
             if (!String.IsNullOrEmpty(value))
             {
                 // Read as local time and kept in UTC, matching SetAnniversaryFromServerData.
-                DateTime asDara = DateTime.Parse(value).ToUniversalTime();
-                if (asDara == ServerEmptyDate) return;
-                if (asDara > DateTime.MinValue && asDara.Year != 4501)
+                DateTime asDate = DateTime.Parse(value).ToUniversalTime();
+                if (asDate == ServerEmptyDate) return;
+                if (asDate > DateTime.MinValue && asDate.Year != OutlookEmptyDate.Year)
                 {
                     // Round-trip "o" format, so GetBirthdayFromServerData parses back the same
                     // instant.
-                    _addinContact.Birthday = asDara.ToString("o");
+                    _addinContact.Birthday = asDate.ToString("o");
                     return;
                 }
             }
