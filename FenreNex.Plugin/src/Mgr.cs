@@ -38,7 +38,7 @@ namespace FenreNex.Plugin
 
         private const string _footer = "<br><I><p><font size=\"1\" face=\"verdana\" color=\"gray\">FenreNex keeps my business contacts updated</font></p></I>";
         private const string _htmlBodyEndsWith = "</body></html>";
-        private string _footerAtEnd = "<br><I><p><font size=\"1\" face=\"verdana\" color=\"gray\">FenreNex keeps my business contacts updated</font></p></I></body></html>";
+        private const string _footerAtEnd = _footer + _htmlBodyEndsWith;
 
         private CommandBar _FenreNexToolBar;
         private CommandBarButton FenreNexPreferences;
@@ -265,7 +265,7 @@ namespace FenreNex.Plugin
             }
 
             if (_currMailItem != null)
-_scanSignatureThread.Start(ScanReadMail, false, ThreadPriority.Lowest);
+                _scanSignatureThread.Start(ScanReadMail, false, ThreadPriority.Lowest);
         }
 
         /// <summary>
@@ -466,8 +466,7 @@ _scanSignatureThread.Start(ScanReadMail, false, ThreadPriority.Lowest);
 
         private void ScanUnreadMails()
         {
-            var mails = GetUnreadMails();
-            ScanMails(mails);
+            ScanMails(GetUnreadMails());
         }
 
         private void ScanReadMail()
@@ -616,7 +615,7 @@ _scanSignatureThread.Start(ScanReadMail, false, ThreadPriority.Lowest);
             }
             catch (Exception err)
             {
-_dispatcher.BeginInvoke(new SyncError(OnError), DispatcherPriority.Normal, err.Message, ThreadIds.scanThread);
+                _dispatcher.BeginInvoke(new SyncError(OnError), DispatcherPriority.Normal, err.Message, ThreadIds.scanThread);
                 _scanSignatureThread.SignalDone();
                 InternalContactsChanging = false;
                 LogWriteLine("Signatures scanning interrupted.");
@@ -787,8 +786,7 @@ _dispatcher.BeginInvoke(new SyncError(OnError), DispatcherPriority.Normal, err.M
                             if (!sent.Contains(email))
                             {
                                 sent.Add(email); // to avoid duplications
-                                var c = ServerInteractionHelpers.GetAddInContact(content);
-                                contacts.Add(c);
+                                contacts.Add(ServerInteractionHelpers.GetAddInContact(content));
                             }
                         }
                     }
@@ -853,7 +851,7 @@ _dispatcher.BeginInvoke(new SyncError(OnError), DispatcherPriority.Normal, err.M
                         {
                             client.Add(authid, contacts.ToArray());
                         }
-                        catch (Exception ex)
+                        catch (Exception)
                         {
                             using (var writer = new StringWriter())
                             {
@@ -943,8 +941,7 @@ _dispatcher.BeginInvoke(new SyncError(OnError), DispatcherPriority.Normal, err.M
                         var email = content.Email1Address.ToLower();
                         if (!sent.Contains(email))
                         {
-                            var c = ServerInteractionHelpers.GetAddInContact(content);
-                            contacts.Add(c);
+                            contacts.Add(ServerInteractionHelpers.GetAddInContact(content));
                             sent.Add(email); // to avoid duplications
                         }
                     }
@@ -1000,8 +997,8 @@ _dispatcher.BeginInvoke(new SyncError(OnError), DispatcherPriority.Normal, err.M
                 if (_checkTimeSpan)
                 {
                     TimeSpan ts = TimeSpanHelpers.GetTimeSpan(_settings.FromServerInterval);
-                    // An interval of −1 ticks means no interval is set, so the fetch always runs.
-                    if (ts.Ticks != -1)
+                    // An invalid interval means no interval is set, so the fetch always runs.
+                    if (ts != TimeSpanHelpers.InvalidTimeSpan)
                     {
                         if (DateTime.UtcNow.Subtract(dtOld) < ts)
                         {
@@ -1106,7 +1103,7 @@ _dispatcher.BeginInvoke(new SyncError(OnError), DispatcherPriority.Normal, err.M
             }
             catch (Exception err)
             {
-_dispatcher.BeginInvoke(new SyncError(OnError), DispatcherPriority.Normal, err.Message, ThreadIds.svrThread);
+                _dispatcher.BeginInvoke(new SyncError(OnError), DispatcherPriority.Normal, err.Message, ThreadIds.svrThread);
                 _getFromServerThread.SignalDone();
             }
             finally
@@ -1120,7 +1117,7 @@ _dispatcher.BeginInvoke(new SyncError(OnError), DispatcherPriority.Normal, err.M
         #endregion
 
 
-#region Utils
+        #region Utils
 
         private void OnError(string err, string threadId)
         {
@@ -1189,7 +1186,7 @@ _dispatcher.BeginInvoke(new SyncError(OnError), DispatcherPriority.Normal, err.M
             }
             catch (Exception err)
             {
-_dispatcher.BeginInvoke(new SyncError(OnError), DispatcherPriority.Normal, err.Message, ThreadIds.scanThread);
+                _dispatcher.BeginInvoke(new SyncError(OnError), DispatcherPriority.Normal, err.Message, ThreadIds.scanThread);
             }
 
             return observable;
@@ -1315,7 +1312,7 @@ _dispatcher.BeginInvoke(new SyncError(OnError), DispatcherPriority.Normal, err.M
                     if (contact != null)
                     {
                         // Only the EntryID is kept, because the item is released.
-                        // FillContacts2SyncWIthFB looks the contact up again by that id.
+                        // FillContacts2SyncWithFB looks the contact up again by that id.
                         _changedContactEntry4FB = contact.EntryID;
                         Marshal.FinalReleaseComObject(contact);
                         GC.Collect();
@@ -1326,7 +1323,7 @@ _dispatcher.BeginInvoke(new SyncError(OnError), DispatcherPriority.Normal, err.M
                 {}
             }
         }
-#endregion
+        #endregion
 
         #region Logging
 
@@ -1342,7 +1339,7 @@ _dispatcher.BeginInvoke(new SyncError(OnError), DispatcherPriority.Normal, err.M
             Trace.Flush();
         }
 
-#endregion 
+        #endregion
 
         private string SgnProcessedUserPropName
         {
@@ -1365,8 +1362,8 @@ _dispatcher.BeginInvoke(new SyncError(OnError), DispatcherPriority.Normal, err.M
         {
             if (_settings.LastScanTime == DateTime.MinValue)
             {
-// The first scan ever runs at startup with the thread's default options.
-_scanSignatureThread.Start(ScanSignatures);
+                // The first scan ever runs at startup with the thread's default options.
+                _scanSignatureThread.Start(ScanSignatures);
             }
 
             if (_settings.LastSendToServerTime == DateTime.MinValue)
@@ -1442,10 +1439,9 @@ _scanSignatureThread.Start(ScanSignatures);
                 if (string.IsNullOrEmpty(_changedContactEntry4FB) && _checkTimeSpan)
                 {
                     TimeSpan ts = TimeSpanHelpers.GetTimeSpan(_settings.FacebookInterval);
-                    if (ts.Ticks != -1)
+                    if (ts != TimeSpanHelpers.InvalidTimeSpan)
                     {
-                        DateTime now = DateTime.UtcNow;
-                        if (now.Subtract(dtOld) < ts)
+                        if (DateTime.UtcNow.Subtract(dtOld) < ts)
                         {
                             // this interval is not reached yet
                             _facebookThread.SignalDone();
@@ -1470,7 +1466,7 @@ _scanSignatureThread.Start(ScanSignatures);
                 }
 
 
-                var contacts = FillContacts2SyncWIthFB(lastSyncTime);
+                var contacts = FillContacts2SyncWithFB(lastSyncTime);
                 if (contacts.Count > 0)
                 {
                     _models = LoadModel(contacts, _fbServiceProvider.Friends);
@@ -1498,7 +1494,7 @@ _scanSignatureThread.Start(ScanSignatures);
             }
         }
 
-        private List<ContactItem> FillContacts2SyncWIthFB(DateTime dtLastSending)
+        private List<ContactItem> FillContacts2SyncWithFB(DateTime dtLastSending)
         {
             var contacts = new List<ContactItem>();
 
@@ -1554,8 +1550,7 @@ _scanSignatureThread.Start(ScanSignatures);
 
         private FacebookContact GetFBContact(ContactItem contact, IEnumerable<FacebookContact> fbContacts)
         {
-            string key = GetFBKey(contact);
-            return GetFBContactByKey(key, fbContacts);
+            return GetFBContactByKey(GetFBKey(contact), fbContacts);
         }
 
         private FacebookContact GetFBContactByKey(string key, IEnumerable<FacebookContact> fbContacts)
@@ -1564,8 +1559,7 @@ _scanSignatureThread.Start(ScanSignatures);
             {
                 foreach (var friend in fbContacts)
                 {
-                    string k = GetFBContactKey(friend);
-                    if (key == k)
+                    if (key == GetFBContactKey(friend))
                     {
                         return friend;
                     }
@@ -1624,7 +1618,7 @@ _scanSignatureThread.Start(ScanSignatures);
             }
             catch (Exception err)
             {
-_dispatcher.BeginInvoke(new SyncError(OnError), DispatcherPriority.Normal, err.Message, ThreadIds.fbThread);
+                _dispatcher.BeginInvoke(new SyncError(OnError), DispatcherPriority.Normal, err.Message, ThreadIds.fbThread);
             }
 
             return observable;
