@@ -119,8 +119,7 @@ namespace FenreNex.Plugin
                 using (HttpWebResponse res = req.GetResponse() as HttpWebResponse)
                 using (Stream inputStream = res.GetResponseStream())
                 {
-                    System.Drawing.Image img;
-                    img = System.Drawing.Image.FromStream(inputStream);
+                    System.Drawing.Image img = System.Drawing.Image.FromStream(inputStream);
 
                     using (Stream outStream = System.IO.File.Create(localFilename))
                     {
@@ -306,13 +305,11 @@ namespace FenreNex.Plugin
                 }
 
                 int sum = 0;
-                // Despite the name this is the total pixel count, so the ratio is a true
-                // cumulative percentage.
-                int half_pixels = data.Width * data.Height;
+                int total_pixels = data.Width * data.Height;
                 for (int i = 0; i <= 255; i++)
                 {
                     sum += pixels[i];
-                    if (((double)sum / (double)half_pixels) * 100d > threshold)
+                    if (((double)sum / total_pixels) * 100d > threshold)
                     {
                         ret = (byte)i;
                         // Setting i past 255 ends the loop after the first match.
