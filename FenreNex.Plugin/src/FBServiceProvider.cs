@@ -96,7 +96,7 @@ namespace FenreNex.Plugin
         {
             if (Initialized) return;
 
-            bool creditialAvaiable = false;
+            bool credentialsAvailable = false;
 
             FacebookSession session = null;
             // Stored credentials are tried first; a parse failure in Convert.ToInt64 falls through
@@ -113,7 +113,7 @@ namespace FenreNex.Plugin
                     session.UserId = Convert.ToInt64(Credentials.FacebookUserId);
                     session.SessionExpires = false;
 
-                    creditialAvaiable = true;
+                    credentialsAvailable = true;
                 }
                 catch
                 { }
@@ -121,7 +121,7 @@ namespace FenreNex.Plugin
 
             try
             {
-                if (!creditialAvaiable)
+                if (!credentialsAvailable)
                 {
                     session = new DesktopSession(Properties.Resources.FBAppKey, null, null, true, new System.Collections.Generic.List<ExtendedPermissions>() { ExtendedPermissions.offline_access });
                     session.SessionExpires = false;

@@ -325,8 +325,8 @@ namespace FenreNex.Plugin
         {
             get
             {
-                object dtObj = this["FacebookIntegrationEnabled"];
-                return dtObj != null && (bool)dtObj;
+                object switchVal = this["FacebookIntegrationEnabled"];
+                return switchVal != null && (bool)switchVal;
             }
             set
             {
@@ -417,11 +417,11 @@ namespace FenreNex.Plugin
         {
             get 
             {
-                object dtObj = this["AddFooterLine"];
+                object switchVal = this["AddFooterLine"];
                 bool addFooter;
                 // Parsed from text, so a stored "True"/"False" string and a bool both work;
                 // anything else gives the default true.
-                if (dtObj != null && bool.TryParse(dtObj.ToString(), out addFooter)) return addFooter;
+                if (switchVal != null && bool.TryParse(switchVal.ToString(), out addFooter)) return addFooter;
                 return true; // default is true
             }
             set 

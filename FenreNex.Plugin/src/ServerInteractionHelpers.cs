@@ -102,8 +102,7 @@ namespace FenreNex.Plugin
 			if (contact.LastModificationTime == null || contact.LastModificationTime.Length == 0)
 				return new DateTime().ToUniversalTime();
 			// Parsing uses the current culture; the "o" format written above reads back correctly.
-			var time = DateTime.Parse(contact.LastModificationTime).ToUniversalTime();
-			return time;
+			return DateTime.Parse(contact.LastModificationTime).ToUniversalTime();
 		}
 	}
 }

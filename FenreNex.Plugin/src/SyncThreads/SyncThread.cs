@@ -119,7 +119,7 @@ namespace FenreNex.Plugin.SyncThreads
             if (Thread != null && Thread.IsAlive) Thread.Join();
         }
 
-        #region Члены IDisposable
+        #region IDisposable Members
 
         public void Dispose()
         {
