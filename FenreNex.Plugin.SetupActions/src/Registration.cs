@@ -40,7 +40,7 @@ namespace FenreNex.Plugin.SetupActions
 		}
 
 		/// <summary>
-		/// См. <see cref="BaseStep"/>
+		/// See <see cref="BaseStep"/>
 		/// </summary>
 		public override void OnShow( )
 		{
@@ -50,7 +50,7 @@ namespace FenreNex.Plugin.SetupActions
 	    }
 
 		/// <summary>
-		/// См. <see cref="BaseStep"/>
+		/// See <see cref="BaseStep"/>
 		/// </summary>
 		public override bool OnNext( )
 		{
@@ -117,7 +117,7 @@ namespace FenreNex.Plugin.SetupActions
 
 			// The request is started on the UI thread, so its completion handlers run there too; it
 			// doesn't wait for the service.
-			worker_DoNext( this, null );
+			StartRegisterOrLogin( );
 
 			// Always returns false: the wizard only advances when a completion handler calls
 			// WizardForm.Next after the service accepts the details.
@@ -130,7 +130,7 @@ namespace FenreNex.Plugin.SetupActions
 		/// Reads WizardProperties, which the bindings fill from the text boxes, and only starts the
 		/// request; the result arrives in the completion handlers.
 		/// </summary>
-		private void worker_DoNext( object sender, DoWorkEventArgs e )
+		private void StartRegisterOrLogin( )
 		{
 			try
 			{			
@@ -224,7 +224,7 @@ namespace FenreNex.Plugin.SetupActions
 		#endregion // Login/Register Web Service
 
 		/// <summary>
-		/// Обработка изменения состояния radio buttons.
+		/// Handles a change of the radio buttons' state.
 		/// </summary>
 		private void OnButtonRegistrationCheckedChanged( object sender, EventArgs e )
 		{
@@ -234,7 +234,7 @@ namespace FenreNex.Plugin.SetupActions
 		}
 
 		/// <summary>
-		/// Обработка ошибок связывания.
+		/// Handles binding errors.
 		/// </summary>
 		private void OnDataError( object sender, BindingManagerDataErrorEventArgs e )
 		{
@@ -264,10 +264,10 @@ namespace FenreNex.Plugin.SetupActions
 			buttonCheckUserName.Enabled = false;
 			UseWaitCursor = true;
 
-			worker_IsNameValid( this, null );
+			StartUserNameCheck( );
 		}
 
-		private void worker_IsNameValid( object sender, DoWorkEventArgs e )
+		private void StartUserNameCheck( )
 		{
 			try
 			{			
@@ -308,7 +308,7 @@ namespace FenreNex.Plugin.SetupActions
 		private TextBox textPassword;
 		private Label labelRetypePassword;
 		private TextBox textRetypePassword;
-		private RadioButton buttionLogin;
+		private RadioButton buttonLogin;
 		private TableLayoutPanel tableLayoutPanelLogin;
 		private Label labelExistingUserName;
 		private TextBox textExistingEmail;
@@ -360,7 +360,7 @@ namespace FenreNex.Plugin.SetupActions
 			this.textEmail = new TextBox( );
 			this.labelEmail = new Label( );
 			this.buttonCheckUserName = new Button( );
-			this.buttionLogin = new RadioButton( );
+			this.buttonLogin = new RadioButton( );
 			this.tableLayoutPanelLogin = new TableLayoutPanel( );
 			this.labelExistingUserName = new Label( );
 			this.textExistingEmail = new TextBox( );
@@ -381,7 +381,7 @@ namespace FenreNex.Plugin.SetupActions
 			this.tableLayoutPanel.ColumnStyles.Add( new ColumnStyle( SizeType.Percent, 100F ) );
 			this.tableLayoutPanel.Controls.Add( this.buttonRegistration, 0, 0 );
 			this.tableLayoutPanel.Controls.Add( this.tableLayoutPanelRegistration, 1, 1 );
-			this.tableLayoutPanel.Controls.Add( this.buttionLogin, 0, 3 );
+			this.tableLayoutPanel.Controls.Add( this.buttonLogin, 0, 3 );
 			this.tableLayoutPanel.Controls.Add( this.tableLayoutPanelLogin, 1, 4 );
 			this.tableLayoutPanel.Dock = DockStyle.Fill;
 			this.tableLayoutPanel.Location = new Point( 0, 0 );
@@ -587,19 +587,19 @@ namespace FenreNex.Plugin.SetupActions
 			this.buttonCheckUserName.UseVisualStyleBackColor = true;
 			this.buttonCheckUserName.Click += new EventHandler( this.ButtonCheckUserNameClick );
 			// 
-			// buttionLogin
+			// buttonLogin
 			// 
-			this.buttionLogin.AutoSize = true;
-			this.buttionLogin.CausesValidation = false;
-			this.tableLayoutPanel.SetColumnSpan( this.buttionLogin, 2 );
-			this.buttionLogin.Font = new Font( "Microsoft Sans Serif", 8.25F, FontStyle.Bold, GraphicsUnit.Point, 204 );
-			this.buttionLogin.Location = new Point( 8, 137 );
-			this.buttionLogin.Name = "buttionLogin";
-			this.buttionLogin.Size = new Size( 97, 17 );
-			this.buttionLogin.TabIndex = 0;
-			this.buttionLogin.TabStop = true;
-			this.buttionLogin.Text = "Existing user";
-			this.buttionLogin.UseVisualStyleBackColor = true;
+			this.buttonLogin.AutoSize = true;
+			this.buttonLogin.CausesValidation = false;
+			this.tableLayoutPanel.SetColumnSpan( this.buttonLogin, 2 );
+			this.buttonLogin.Font = new Font( "Microsoft Sans Serif", 8.25F, FontStyle.Bold, GraphicsUnit.Point, 204 );
+			this.buttonLogin.Location = new Point( 8, 137 );
+			this.buttonLogin.Name = "buttonLogin";
+			this.buttonLogin.Size = new Size( 97, 17 );
+			this.buttonLogin.TabIndex = 0;
+			this.buttonLogin.TabStop = true;
+			this.buttonLogin.Text = "Existing user";
+			this.buttonLogin.UseVisualStyleBackColor = true;
 			// 
 			// tableLayoutPanelLogin
 			// 

@@ -148,7 +148,7 @@ namespace FenreNex.Tests
             new Contact().Register(account);
             using (var w = new Wizard())
             {
-                w.Click("buttionLogin");
+                w.Click("buttonLogin");
                 w.Type("textExistingEmail", account.Email);
                 w.Type("textExistingPassword", "Pass-9");
                 w.Click("_buttonNext");
@@ -170,7 +170,7 @@ namespace FenreNex.Tests
             {
                 using (var w = new Wizard())
                 {
-                    w.Click("buttionLogin");
+                    w.Click("buttonLogin");
                     w.Type("textExistingEmail", "ann@example.org");
                     w.Type("textExistingPassword", "Pass-9");
                     w.Click("_buttonNext");
@@ -218,7 +218,7 @@ namespace FenreNex.Tests
                 Assert.True(w.MessageBoxShown());
                 Assert.False(w.Ended);
 
-                w.Click("buttionLogin");
+                w.Click("buttonLogin");
                 w.Type("textExistingEmail", taken.Email);
                 w.Type("textExistingPassword", "wrong");
                 w.Click("_buttonNext");
